@@ -40,7 +40,10 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 
 		internal static void Main(string[] args) {
 			try {
-				// Make sure the UI Thread is loaded
+				// Make sure the UI Thread is loaded. The dialog must not install its
+				// synchronization context on this thread: Lock() blocks it while web request
+				// callbacks would otherwise be posted to it.
+				WindowsFormsSynchronizationContext.AutoInstall = false;
 				StatusDialog statusDialog = StatusDialog;
 			
 				// "-debug" may appear at any position, while the command itself must be args[0].
@@ -324,10 +327,9 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 		#endregion
 
 		/// <summary>
-		/// Starts unset; Unlock sets it and nothing resets it, so after the first Unlock later Lock
-		/// calls return without waiting.
+		/// Starts unset; each Lock waits for its own Unlock, which the wait then resets.
 		/// </summary>
-		private static ManualResetEvent threadLock = new ManualResetEvent(false);
+		private static AutoResetEvent threadLock = new AutoResetEvent(false);
 
 		internal static void Lock() {
 			threadLock.WaitOne();

@@ -47,6 +47,10 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 
 		private void ProcessResponse(IAsyncResult asyncResult) {
 			try {
+				RequestState requestState = (RequestState)asyncResult.AsyncState;
+				HttpWebRequest request = requestState.Request;
+				requestState.Response = request.EndGetResponse(asyncResult) as HttpWebResponse;
+
 				string importDir = EnterpriseHelper.Store.ImportDir;
 				// A store with no import directory makes this throw; the catch below logs it and
 				// the store is skipped.
@@ -55,9 +59,6 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 				}
 				EnterpriseHelper.WriteDebugMessage("Setting Import Directory " + importDir);
 
-				RequestState requestState = (RequestState)asyncResult.AsyncState;
-				HttpWebRequest request = requestState.Request;
-				requestState.Response = request.EndGetResponse(asyncResult) as HttpWebResponse;
 				Stream stream = requestState.Response.GetResponseStream();
 				// Parse errors end the list early without an exception; sets read before the error
 				// are still returned.

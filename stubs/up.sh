@@ -29,5 +29,5 @@ mkdir -p "$EH_WEB_DATA"
 listening "$EH_WEB_PORT" || { setsid php -d upload_max_filesize=1G -d post_max_size=1G -S "127.0.0.1:$EH_WEB_PORT" -t "$stubs/web" >/dev/null 2>&1 & await "$EH_WEB_PORT"; }
 if [ -z "${DISPLAY:-}" ]; then
 	export DISPLAY=:87
-	[ -e /tmp/.X11-unix/X87 ] || { setsid Xvfb :87 -screen 0 1280x1600x24 >/dev/null 2>&1 & sleep 1; }
+	xdotool getmouselocation >/dev/null 2>&1 || { setsid Xvfb :87 -screen 0 1280x1600x24 >/dev/null 2>&1 & sleep 1; }
 fi

@@ -40,9 +40,11 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 			// Waits for ProcessResponse to call Unlock; it does so on success and failure alike.
 			EnterpriseHelper.Lock();
 
-			// Response stays null when EndGetResponse failed, and this line then throws
-			// NullReferenceException.
-			requestState.Response.Close();
+			// Response stays null when EndGetResponse failed; ProcessResponse has logged that, and
+			// only this store is skipped.
+			if(requestState.Response != null) {
+				requestState.Response.Close();
+			}
 		}
 
 		private void ProcessResponse(IAsyncResult asyncResult) {
@@ -79,6 +81,9 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 						client.DownloadFile(rs.Location, targetPath);
 					} catch(WebException x) {
 						EnterpriseHelper.WriteDebugMessage("WebException raised.  Status: {0}", x.Status);
+						EnterpriseHelper.WriteDebugMessage(x.Message);
+					} catch(ArgumentNullException x) {
+						// A set without a location is skipped, and the remaining sets are still downloaded.
 						EnterpriseHelper.WriteDebugMessage(x.Message);
 					}
 				}

@@ -174,8 +174,16 @@ namespace LanleVik.Optimum.Enterprise.Helper
             UploadFileCompletedEventArgs ufcea)
         {
             // The reply is decoded as UTF-8, and its "\n" and "<br />" breaks become "\r\n" for
-            // the RichTextBox.
-            byte[] reply = ufcea.Result;
+            // the RichTextBox. A failed or cancelled upload shows its cause in the reply's place.
+            byte[] reply;
+            try
+            {
+                reply = ufcea.Result;
+            }
+            catch (Exception x)
+            {
+                reply = Encoding.UTF8.GetBytes((x.InnerException ?? x).Message);
+            }
 
             // Obtain current dialog
             StatusDialog sd = EnterpriseHelper.StatusDialog;

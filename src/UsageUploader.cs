@@ -38,9 +38,14 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 		}
 
 		private void UploadComplete(object sender, UploadFileCompletedEventArgs ufcea) {
-			// Result throws if the upload failed or was cancelled, and then Unlock below is never
-			// reached.
-			byte[] result = ufcea.Result;
+			// Result throws if the upload failed or was cancelled; its cause is then shown in the
+			// reply's place, so Unlock below is still reached.
+			byte[] result;
+			try {
+				result = ufcea.Result;
+			} catch(Exception x) {
+				result = Encoding.UTF8.GetBytes((x.InnerException ?? x).Message);
+			}
 			StatusDialog statusDialog = EnterpriseHelper.StatusDialog;
 			if(statusDialog != null) {
 				// Server replies with HTML line breaks; they are turned into CRLF so the dialog

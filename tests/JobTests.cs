@@ -72,9 +72,7 @@ namespace LanleVik.Optimum.Enterprise.Helper.Tests {
 				Thread.Sleep(200);
 			}
 			Thread.Sleep(2000);
-			// Clicks Close, as a user does once the reply is shown.
-			Process.Start("xdotool", "search --name \"^Enterprise Helper$\" mousemove --window %1 459 251 click 1").WaitForExit();
-			End(process, 10000);
+			CloseDialog(process);
 			Assert.Equal("item;qty\n1042;7\n", File.ReadAllText(received));
 		}
 
@@ -114,6 +112,26 @@ namespace LanleVik.Optimum.Enterprise.Helper.Tests {
 		}
 
 		[Fact]
+		public void DownloadGoesOnToTheNextStoreAndTheStatusReportWhenTheServerCannotBeReached() {
+			Sql("UPDATE preference SET value = ? WHERE name = 'enterprise.web.url'", "http://127.0.0.1:" + (PORT + 1));
+			string output = Run("-downloadrecipes", "-debug");
+			Assert.Contains("DEBUG: Starting download of files for store S002\r\n", output);
+			Assert.Contains("DEBUG: Updating recipe import status for store S002\r\n", output);
+		}
+
+		[Fact]
+		public void AFailedUploadStaysOnScreenUntilTheUserClosesIt() {
+			Sql("UPDATE preference SET value = ? WHERE name = 'enterprise.web.url'", "http://127.0.0.1:" + (PORT + 1));
+			File.WriteAllText(Path.Combine(dir, "usage.csv"), "item;qty\n");
+			Process process = Start("-uploadusage", "S001", "usage.csv", "2026-12-12");
+			Thread.Sleep(5000);
+			Assert.False(process.HasExited, "the program ended before its dialog was closed");
+			// The upload is over, so Close ends the program without asking.
+			CloseDialog(process);
+			Assert.Equal(0, process.ExitCode);
+		}
+
+		[Fact]
 		public void RowsStayUnprocessedWhenTheServerRefusesTheAuthCode() {
 			Sql("UPDATE preference SET value = 'wrong' WHERE name = 'enterprise.web.authCode'");
 			Import(1, "2026-12-01 08:15:00", "a1");
@@ -149,6 +167,14 @@ namespace LanleVik.Optimum.Enterprise.Helper.Tests {
 				process.Kill();
 			}
 			Assert.True(ended, "the program did not end");
+		}
+
+		/// <summary>
+		/// Clicks Close, as a user does once the reply is shown, and waits for the program to end.
+		/// </summary>
+		static void CloseDialog(Process process) {
+			Process.Start("xdotool", "search --name \"^Enterprise Helper$\" mousemove --window %1 459 251 click 1").WaitForExit();
+			End(process, 10000);
 		}
 
 		Process Start(params string[] args) {

@@ -83,7 +83,8 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 						EnterpriseHelper.WriteDebugMessage("WebException raised.  Status: {0}", x.Status);
 						EnterpriseHelper.WriteDebugMessage(x.Message);
 					} catch(ArgumentNullException x) {
-						// A set without a location is skipped, and the remaining sets are still downloaded.
+						// A set without a location is skipped, and the remaining sets are still
+						// downloaded.
 						EnterpriseHelper.WriteDebugMessage(x.Message);
 					}
 				}

@@ -13,7 +13,7 @@ using Microsoft.Win32.SafeHandles;
 namespace LanleVik.Optimum.Enterprise.Helper {
 	public class EnterpriseHelper {
 		#region Constants
-		const string DEFAULT_DBN = "ocdata";
+		const string DEFAULT_DSN = "ocdata";
 		#endregion
 
 		#region External Methods
@@ -33,7 +33,7 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 
 		#region Properties
 		private static bool DEBUG { get; set; }
-		private static string dsn = DEFAULT_DBN;
+		private static string dsn = DEFAULT_DSN;
 
 		internal static Store Store { get; private set; }
 		#endregion
@@ -153,8 +153,8 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 			string path = Path.Combine(Environment.CurrentDirectory, "ocontrol.ini");
 			// The DbParm lookup runs only when CURRENT was found; if DbParm is then empty the
 			// method returns and the default DSN stays.
-			if(GetPrivateProfileString("DBMS_PROFILES", "CURRENT", DEFAULT_DBN, curProfile, 50, path) > 0
-					&& GetPrivateProfileString("Profile " + curProfile, "DbParm", DEFAULT_DBN, profile, 100, path) < 1) {
+			if(GetPrivateProfileString("DBMS_PROFILES", "CURRENT", DEFAULT_DSN, curProfile, 50, path) > 0
+					&& GetPrivateProfileString("Profile " + curProfile, "DbParm", DEFAULT_DSN, profile, 100, path) < 1) {
 				return;
 			}
 			// Keeps the text between the first two single quotes, then what follows "=". Example:

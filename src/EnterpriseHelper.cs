@@ -223,7 +223,7 @@ namespace LanleVik.Optimum.Enterprise.Helper {
 				}
 				WriteDebugMessage("Retrieved {0} Stores", Stores.Count);
 			} catch(Exception x) {
-                System.Windows.Forms.MessageBox.Show(x.ToString());
+				MessageBox.Show(x.ToString());
 				throw x;
 			} finally {
 				// Cleanup
